@@ -30,6 +30,7 @@ namespace MeChatServer
             buffer = new byte[this.client.ReceiveBufferSize];
             isRunning = true;
             thread = new Thread(WriteMessage);
+            thread.IsBackground = true;//按ESC时不阻止程序退出
             thread.Start();
         }
 
@@ -124,6 +125,7 @@ namespace MeChatServer
                 
                 Thread.Sleep(200);
             }
+            Dispose();//退出后关闭连接
         }
 
         public void Dispose()

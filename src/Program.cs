@@ -51,8 +51,17 @@ namespace MeChatServer
         //异步接收连接
         public static void AsyncTcpCallback(IAsyncResult ar)
         {
+            TcpClient client;
+            try
+            {
+                client = tcpListener.EndAcceptTcpClient(ar);
+            }
+            catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
+            {
+                return;//监听已停止，不再接收连接
+            }
             System.Console.WriteLine("已经连接");
-            ChatLinker cl = new ChatLinker(tcpListener.EndAcceptTcpClient(ar));
+            ChatLinker cl = new ChatLinker(client);
             cl.BeginRead();
 
             //打一条消息，表示等待连接
