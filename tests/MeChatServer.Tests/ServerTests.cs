@@ -82,9 +82,10 @@ namespace MeChatServer.Tests
             Assert.Contains(text, read());
         }
 
+        private static readonly System.Collections.Generic.Dictionary<string, string> settings = XDocument.Load(Path.Combine(dir, "MeChatServer.dll.config")).Descendants("add").ToDictionary(e => (string)e.Attribute("key"), e => (string)e.Attribute("value"));
+
         private static TcpClient Connect()
         {
-            var settings = XDocument.Load(Path.Combine(dir, "MeChatServer.dll.config")).Descendants("add").ToDictionary(e => (string)e.Attribute("key"), e => (string)e.Attribute("value"));
             return new TcpClient(settings["ip"], int.Parse(settings["port"])) { ReceiveTimeout = 10000 };
         }
 
@@ -93,8 +94,9 @@ namespace MeChatServer.Tests
         {
             string pack = PackHelper.GeneratePack(new ChatMessage { header = new MessageHeader { source = source, dest = dest }, info = info });
             client.GetStream().Write(Encoding.UTF8.GetBytes(pack));
-            WaitFor(Output, "[接收]:" + pack.TrimEnd());
-            return pack.TrimEnd();
+            pack = pack.TrimEnd();
+            WaitFor(Output, "[接收]:" + pack);
+            return pack;
         }
 
         private static ChatMessage Receive(TcpClient client)
