@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using Common;
@@ -22,6 +23,10 @@ namespace MeChatServer
         private bool isRunning = false;
 
         private string source= string.Empty;
+        //上次读到的不完整的包
+        private string nextPack = string.Empty;
+        //解码器，保留两次读取之间被分开的字符
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
 
         public ChatLinker(TcpClient client)
         {
@@ -45,17 +50,34 @@ namespace MeChatServer
         {
             if (stream.CanRead)
             {
-                int length = stream.EndRead(ar);//读取收到数据长度
-                //客户端可能直接关闭了连接，所以不会收到数据
+                int length = 0;
+                try
+                {
+                    length = stream.EndRead(ar);//读取收到数据长度
+                }
+                catch (IOException)
+                {
+                    //连接被重置
+                }
+                //客户端可能关闭或重置了连接，所以不会收到数据，停止发送线程
                 if (length < 1)
+                {
+                    isRunning = false;
                     return;
-                string data = string.Empty;
-                data += Encoding.UTF8.GetString(buffer, 0, length);//拿到完整消息
-                string strLog = string.Format("{0}{1}:{2}",DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"),"[接收]",data);
+                }
+                string data = nextPack;
+                char[] chars = new char[length];
+                data += new string(chars, 0, decoder.GetChars(buffer, 0, length, chars, 0));//拿到完整消息
+                string strLog = string.Format("{0}{1}:{2}",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),"[接收]",data);
                 LogHelper.WriteLog(strLog);
                 Console.WriteLine(strLog);
-                string nextPack = string.Empty;
                 var msg = PackHelper.ParsePack<ChatMessage>(data, ref nextPack);//解包数据
+                while (msg != null && msg.info != CommonVar.QUIT)//一次可能读到多个包
+                {
+                    source = msg.header.source;
+                    PackPool.Received(msg);//将数据包放到发送队列
+                    msg = PackHelper.ParsePack<ChatMessage>(nextPack, ref nextPack);
+                }
                 if (msg != null && msg.info==CommonVar.QUIT)
                 {
                     isRunning = false;
@@ -63,11 +85,6 @@ namespace MeChatServer
                 }
                 else
                 {
-                    if (msg != null && string.IsNullOrEmpty(nextPack))
-                    {
-                        source = msg.header.source;
-                        PackPool.Received(msg);//将数据包放到发送队列
-                    }
                     //继续读取数据
                     stream.BeginRead(buffer, 0, buffer.Length, ReadMessage, null);
                 }
@@ -78,8 +95,15 @@ namespace MeChatServer
         //发送消息
         private void WriteMessage(IAsyncResult ar)
         {
-            stream.EndWrite(ar);
-            Console.WriteLine("发送数据成功");
+            try
+            {
+                stream.EndWrite(ar);
+                Console.WriteLine("发送数据成功");
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            {
+                //对方已断开，发送失败
+            }
         }
 
         /// <summary>
@@ -113,7 +137,7 @@ namespace MeChatServer
                             string data = PackHelper.GeneratePack<ChatMessage>(msg);
                             byte[] buffer = Encoding.UTF8.GetBytes(data);
                             //异步写入
-                            string strLog = string.Format("{0}{1}:{2}",DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"),"[发送]",data);
+                            string strLog = string.Format("{0}{1}:{2}",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),"[发送]",data);
                             Console.WriteLine(strLog);
                             stream.BeginWrite(buffer, 0, buffer.Length, WriteMessage, null);
                             //把发送出去的消息想HaveSendList
@@ -130,7 +154,7 @@ namespace MeChatServer
 
         public void Dispose()
         {
-            if (client != null && client.Connected)
+            if (client != null)//连接被重置后Connected为false，也要关闭
                 client.Close();
         }
     }

@@ -14,23 +14,25 @@ namespace Common
             return JsonSerializer.Serialize(obj) + END;
         }
 
-        //解包：返回第一个完整的包，后面的数据放到nextPack
+        //解包：返回第一个完整可读的包，不可读的包跳过，后面的数据放到nextPack
         public static T ParsePack<T>(string data, ref string nextPack)
         {
             nextPack = data;
-            int index = data.IndexOf(END);
-            if (index < 0)
-                return default(T);//没有完整的包
-            try
+            int index;
+            while ((index = nextPack.IndexOf(END)) >= 0)
             {
-                T obj = JsonSerializer.Deserialize<T>(data.Substring(0, index));
-                nextPack = data.Substring(index + END.Length);
-                return obj;
+                string pack = nextPack.Substring(0, index);
+                nextPack = nextPack.Substring(index + END.Length);
+                try
+                {
+                    return JsonSerializer.Deserialize<T>(pack);
+                }
+                catch (JsonException)
+                {
+                    //不是可读的包
+                }
             }
-            catch (JsonException)
-            {
-                return default(T);//不是可读的包
-            }
+            return default(T);//没有完整的包
         }
     }
 }

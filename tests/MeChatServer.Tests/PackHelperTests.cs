@@ -16,8 +16,8 @@ namespace MeChatServer.Tests
             Assert.Null(PackHelper.ParsePack<ChatMessage>("{\"info\":\"hi\"", ref next));
             Assert.Equal("{\"info\":\"hi\"", next);
 
-            Assert.Null(PackHelper.ParsePack<ChatMessage>("hello\n", ref next));
-            Assert.Equal("hello\n", next);
+            Assert.Equal("hi", PackHelper.ParsePack<ChatMessage>("hello\n{\"info\":\"hi\"}\n{", ref next).info);
+            Assert.Equal("{", next);
         }
     }
 }

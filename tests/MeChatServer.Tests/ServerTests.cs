@@ -45,13 +45,18 @@ namespace MeChatServer.Tests
         }
 
         [Fact]
-        public void PassesOverDataThatIsNoPack()
+        public void ReadsPacksJoinedInOneReadOrSplitAcrossReads()
         {
             using var a = Connect();
-            a.GetStream().Write(Encoding.UTF8.GetBytes("hello\n"));
+            using var b = Connect();
+            //不是包的一行和三个包（第一个发给没有连接的Z）一次写入，最后一个包从“三”的中间分成两次写入
+            byte[] bytes = Encoding.UTF8.GetBytes("hello\n{\"header\":{\"source\":\"A\",\"dest\":\"Z\"},\"info\":\"z\"}\n{\"header\":{\"source\":\"A\",\"dest\":\"A\"},\"info\":\"一\"}\n{\"header\":{\"source\":\"A\",\"dest\":\"B\"},\"info\":\"二三\"}\n");
+            a.GetStream().Write(bytes, 0, bytes.Length - 5);
             WaitFor(Output, "[接收]:hello");
-            Send(a, "A", "A", "me");
-            Assert.Equal("me", Receive(a).info);
+            a.GetStream().Write(bytes, bytes.Length - 5, 5);
+            Assert.Equal("一", Receive(a).info);
+            Send(b, "B", "B", "me");
+            Assert.Equal("二三", Receive(b).info);
         }
 
         [Fact]
@@ -59,9 +64,15 @@ namespace MeChatServer.Tests
         {
             using var a = Connect();
             using var b = Connect();
+            using var c = Connect();
+            using var d = Connect();
             Send(a, "A", "B", CommonVar.QUIT);
             WaitFor(Output, "[A]已退出");
             Assert.Equal(0, a.GetStream().Read(new byte[16]));
+            //重置连接不让服务器退出，关闭连接的客户端也断开
+            c.Client.Close(0);
+            d.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal(0, d.Client.Receive(new byte[16]));
             server.StandardInput.Write("\u001b");
             server.StandardInput.Flush();
             Assert.True(server.WaitForExit(10000), Output());
