@@ -66,7 +66,7 @@ namespace MeChatServer
                     return;
                 }
                 string data = nextPack;
-                char[] chars = new char[length];
+                char[] chars = new char[decoder.GetCharCount(buffer, 0, length)];
                 data += new string(chars, 0, decoder.GetChars(buffer, 0, length, chars, 0));//拿到完整消息
                 string strLog = string.Format("{0}{1}:{2}",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),"[接收]",data);
                 LogHelper.WriteLog(strLog);

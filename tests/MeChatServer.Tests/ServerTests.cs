@@ -49,14 +49,14 @@ namespace MeChatServer.Tests
         {
             using var a = Connect();
             using var b = Connect();
-            //不是包的一行和三个包（第一个发给没有连接的Z）一次写入，最后一个包从“三”的中间分成两次写入
-            byte[] bytes = Encoding.UTF8.GetBytes("hello\n{\"header\":{\"source\":\"A\",\"dest\":\"Z\"},\"info\":\"z\"}\n{\"header\":{\"source\":\"A\",\"dest\":\"A\"},\"info\":\"一\"}\n{\"header\":{\"source\":\"A\",\"dest\":\"B\"},\"info\":\"二三\"}\n");
-            a.GetStream().Write(bytes, 0, bytes.Length - 5);
+            //不是包的一行和三个包（第一个发给没有连接的Z）一次写入，最后一个包从“😀”的中间分成两次写入
+            byte[] bytes = Encoding.UTF8.GetBytes("hello\n{\"header\":{\"source\":\"A\",\"dest\":\"Z\"},\"info\":\"z\"}\n{\"header\":{\"source\":\"A\",\"dest\":\"A\"},\"info\":\"一\"}\n{\"header\":{\"source\":\"A\",\"dest\":\"B\"},\"info\":\"二😀\"}\n");
+            a.GetStream().Write(bytes, 0, bytes.Length - 4);
             WaitFor(Output, "[接收]:hello");
-            a.GetStream().Write(bytes, bytes.Length - 5, 5);
+            a.GetStream().Write(bytes, bytes.Length - 4, 4);
             Assert.Equal("一", Receive(a).info);
             Send(b, "B", "B", "me");
-            Assert.Equal("二三", Receive(b).info);
+            Assert.Equal("二😀", Receive(b).info);
         }
 
         [Fact]
